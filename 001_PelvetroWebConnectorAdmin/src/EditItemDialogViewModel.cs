@@ -343,7 +343,7 @@ namespace Pelvetro.WebConnector.Admin
 
                 // This call runs on the calling thread; if RqProcessor is null the test does
                 // nothing and shows no message.
-                RequestConnectionStatus status = RqProcessor.RunTestRequest(filePath, Item.InternalId);
+                RequestConnectionStatus status = (RequestConnectionStatus)RqProcessor.RunTestRequest(filePath, Item.InternalId);
                 
                 // Any status outside these three cases shows no message.
                 switch (status)

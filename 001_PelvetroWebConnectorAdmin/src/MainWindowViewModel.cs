@@ -88,8 +88,8 @@ namespace Pelvetro.WebConnector.Admin
 
                 WCEventLog.EventLogged += this.HandleEventLogged;
                 
-                requestProcessor = new RequestProcessor();
-                responseProcessor = new ResponseProcessor();
+                requestProcessor = new RequestProcessor(false);
+                responseProcessor = new ResponseProcessor(false);
                 
                 foreach (var itm in Items)
                 {
@@ -104,9 +104,9 @@ namespace Pelvetro.WebConnector.Admin
 
                 // DownloadFileAsync writes into this folder, so it has to exist before either
                 // download starts.
-                if (!Directory.Exists(Path.Combine(localAppDataFolder, "Vendor")))
+                if (!Directory.Exists(Path.Combine(localAppDataFolder, Constants.WCFolderName)))
                 {
-                    Directory.CreateDirectory(Path.Combine(localAppDataFolder, "Vendor"));
+                    Directory.CreateDirectory(Path.Combine(localAppDataFolder, Constants.WCFolderName));
                 }
 
                 // Only the value Development, in any letter case, switches both downloads to the
@@ -120,7 +120,7 @@ namespace Pelvetro.WebConnector.Admin
                     // asynchronous operations at once.
                     this.wcVer = new WebClient();
                     Uri verURI = new Uri("https://resources-prod.vendor.example/ver.dat");
-                    string verFile = Path.Combine(localAppDataFolder, "Vendor", "ver.dat");
+                    string verFile = Path.Combine(localAppDataFolder, Constants.WCFolderName, "ver.dat");
 
                     if (!String.IsNullOrWhiteSpace(environmentVar) && environmentVar.Equals("Development", StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -141,7 +141,7 @@ namespace Pelvetro.WebConnector.Admin
                     this.wcAppList = new WebClient();
 
                     Uri appListURI = new Uri("https://resources-prod.vendor.example/wc_applist.dat");
-                    string appListFile = Path.Combine(localAppDataFolder, "Vendor", "wc_applist.dat");
+                    string appListFile = Path.Combine(localAppDataFolder, Constants.WCFolderName, "wc_applist.dat");
 
                     if (!String.IsNullOrWhiteSpace(environmentVar) && environmentVar.Equals("Development", StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -226,6 +226,7 @@ namespace Pelvetro.WebConnector.Admin
                     {
                         _itemToAdd = new ItemViewModel();
                         _itemToAdd.Item = new EditableConnection();
+                        _itemToAdd.RqProcessor = requestProcessor;
                         // The dialog edits a clone, so cancelling leaves the new item untouched;
                         // the last argument is true only when no connection exists yet.
                         var dlg = new EditItemDialogDirector(_itemToAdd.Item.Clone() as EditableConnection, requestProcessor, true, Items.Count == 0);
@@ -354,7 +355,7 @@ namespace Pelvetro.WebConnector.Admin
         {
             try
             {
-                ConnectionItem connItm = new ConnectionItem();
+                ConnectionItem connItm = new ConnectionItem(false);
                 connItm.Name = ec.Name;
                 connItm.ScheduleMinutes = ec.ScheduleMinutes;
                 connItm.IsActive = ec.IsActive;
@@ -503,7 +504,7 @@ namespace Pelvetro.WebConnector.Admin
             try
             {
                 string localAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string localWCFile = Path.Combine(localAppDataFolder, "Vendor", "ver.dat");
+                string localWCFile = Path.Combine(localAppDataFolder, Constants.WCFolderName, "ver.dat");
 
                 if (File.Exists(localWCFile))
                 {
@@ -538,7 +539,7 @@ namespace Pelvetro.WebConnector.Admin
             try
             {
                 string localAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string localAppListFile = Path.Combine(localAppDataFolder, "Vendor", "wc_applist.dat");
+                string localAppListFile = Path.Combine(localAppDataFolder, Constants.WCFolderName, "wc_applist.dat");
 
                 if (File.Exists(localAppListFile))
                 {
