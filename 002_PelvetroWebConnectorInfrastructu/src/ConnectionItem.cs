@@ -267,7 +267,10 @@ namespace Pelvetro.WebConnector.Infrastructure
                 finally
                 {
                     this.connectionTimer.Interval = Convert.ToDouble(this.ScheduleMinutes * 60000);
-                    if (this.IsActive)
+
+                    // StopConnectionTimer and Dispose clear allowExecution, so a request that was
+                    // still awaited does not restart a stopped or disposed timer.
+                    if (this.IsActive && this.allowExecution)
                     {
                         this.connectionTimer.Start();
                     }
@@ -318,8 +321,9 @@ namespace Pelvetro.WebConnector.Infrastructure
             {
                 this.repeatCheckTimer.Stop();
 
-                // check whether this connection has been registered in the repeat connections dictionary
-                if (RepeatConnectionCollection._Dictionary.TryRemove(this.ConnectionId, out ConnectionConfig rc))
+                // check whether this connection has been registered in the repeat connections dictionary;
+                // while a communication runs the entry waits, as nextScheduled is set when it ends
+                if (!this.isExecuting && RepeatConnectionCollection._Dictionary.TryRemove(this.ConnectionId, out ConnectionConfig rc))
                 {
                     // reset timer only if time ahead of next schedule
                     if (DateTime.Now.AddMinutes(Convert.ToDouble(rc.RetryInMinutes + 1)) < this.nextScheduled && this.connectionTimer != null)
@@ -395,6 +399,8 @@ namespace Pelvetro.WebConnector.Infrastructure
         /// </summary>
         public void Dispose()
         {
+            this.allowExecution = false;
+
             // Remove the scheduler timer event handler
             if (this.connectionTimer != null)
             {

@@ -44,7 +44,7 @@ namespace Pelvetro.WebConnector.Infrastructure
             try
             {
                 // submit communication request for new connection
-                using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, requestURI + "?id=" + providerId + "&state=" + hostState))
+                using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, requestURI + "?id=" + Uri.EscapeDataString(providerId ?? "") + "&state=" + Uri.EscapeDataString(hostState ?? "")))
                 {
                     if (!string.IsNullOrWhiteSpace(credentialA))
                     {

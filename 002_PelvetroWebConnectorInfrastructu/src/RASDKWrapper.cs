@@ -11,7 +11,7 @@ namespace Pelvetro.WebConnector.Infrastructure
     {
         private bool isDisposed;
         private static AuthPreferences authPreferences { get; set; }
-        private static RequestProcessor2 qbXmlRp;
+        private RequestProcessor2 qbXmlRp;
 
         public RASDKWrapper()
         {

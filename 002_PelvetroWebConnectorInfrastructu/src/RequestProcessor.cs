@@ -31,6 +31,10 @@ namespace Pelvetro.WebConnector.Infrastructure
         private Guid sessionConnectionId;
         private string ticket;
         private RASDKWrapper raSDK;
+        /// <summary>
+        /// Held by a timer pass and by a test request while either uses the SDK fields.
+        /// </summary>
+        private readonly object sdkSync = new object();
 
         public RequestProcessor(bool useWinLog)
         {
@@ -108,18 +112,31 @@ namespace Pelvetro.WebConnector.Infrastructure
             {
                 // The session is ended before the connection is closed, and both happen before the
                 // wrapper is disposed; the same order is kept everywhere the SDK is torn down.
-                if (this.sessionBegun)
+                try
                 {
-                    this.raSDK.EndSession(this.ticket);
+                    if (this.sessionBegun)
+                    {
+                        this.raSDK.EndSession(this.ticket);
+                        this.sessionBegun = false;
+                        this.sessionQBWPath = "";
+                        this.sessionConnectionId = Guid.Empty;
+                        this.ticket = "";
+                    }
+
+                    if (this.connectionOpen)
+                    {
+                        this.raSDK.CloseConnection();
+                        this.connectionOpen = false;
+                    }
+                }
+                catch (Exception)
+                {
+                    // An accounting application that has gone away takes its session and connection
+                    // with it; they are cleared here so that the next request opens them afresh.
                     this.sessionBegun = false;
                     this.sessionQBWPath = "";
                     this.sessionConnectionId = Guid.Empty;
                     this.ticket = "";
-                }
-
-                if (this.connectionOpen)
-                {
-                    this.raSDK.CloseConnection();
                     this.connectionOpen = false;
                 }
 
@@ -142,8 +159,8 @@ namespace Pelvetro.WebConnector.Infrastructure
             string queryRequest = "<?xml version=\"1.0\"?><?qbxml version=\"6.1\"?><QBXML><QBXMLMsgsRq onError=\"continueOnError\"><CompanyQueryRq/></QBXMLMsgsRq></QBXML>";
 
             // Enabled is checked so the test does not run while the timer handler holds the SDK
-            // between its Stop and Start.
-            if (this.processTimer != null && this.allowProcessExecution && this.processTimer.Enabled)
+            // between its Stop and Start; the lock covers a handler that starts after that check.
+            if (this.processTimer != null && this.allowProcessExecution && this.processTimer.Enabled && System.Threading.Monitor.TryEnter(this.sdkSync))
             {
                 try
                 {
@@ -248,18 +265,32 @@ namespace Pelvetro.WebConnector.Infrastructure
                     // close the COM connections in the finally block to be sure it happens
                     if (this.raSDK != null)
                     {
-                        if (this.sessionBegun)
+                        try
                         {
-                            this.raSDK.EndSession(this.ticket);
+                            if (this.sessionBegun)
+                            {
+                                this.raSDK.EndSession(this.ticket);
+                                this.sessionBegun = false;
+                                this.sessionQBWPath = "";
+                                this.sessionConnectionId = Guid.Empty;
+                                this.ticket = "";
+                            }
+
+                            if (this.connectionOpen)
+                            {
+                                this.raSDK.CloseConnection();
+                                this.connectionOpen = false;
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            // An accounting application that has gone away takes its session and
+                            // connection with it; they are cleared here so that the next request
+                            // opens them afresh.
                             this.sessionBegun = false;
                             this.sessionQBWPath = "";
                             this.sessionConnectionId = Guid.Empty;
                             this.ticket = "";
-                        }
-
-                        if (this.connectionOpen)
-                        {
-                            this.raSDK.CloseConnection();
                             this.connectionOpen = false;
                         }
 
@@ -272,6 +303,7 @@ namespace Pelvetro.WebConnector.Infrastructure
                     // Clearing the flag gives the next repeat request a fresh interval before its
                     // session is rotated.
                     this.repeatIntervalElapsed = false;
+                    System.Threading.Monitor.Exit(this.sdkSync);
                 }
 
                 return returnVal;
@@ -294,6 +326,7 @@ namespace Pelvetro.WebConnector.Infrastructure
 
             if (this.allowProcessExecution)
             {
+                System.Threading.Monitor.Enter(this.sdkSync);
                 try
                 {
                     // AutoReset is false, and the handler stops the timer explicitly so
@@ -320,15 +353,29 @@ namespace Pelvetro.WebConnector.Infrastructure
                                     || !connectionEvent.ConnectionId.Equals(this.sessionConnectionId)
                                     || (connectionEvent.IsRepeat == false) || (connectionEvent.IsRepeat == true && this.repeatIntervalElapsed == true))
                                 {
-                                    this.raSDK.EndSession(this.ticket);
-                                    this.sessionBegun = false;
-                                    this.sessionQBWPath = "";
-                                    this.sessionConnectionId = Guid.Empty;
-                                    this.ticket = "";
-
-                                    if (this.connectionOpen)
+                                    try
                                     {
-                                        this.raSDK.CloseConnection();
+                                        this.raSDK.EndSession(this.ticket);
+                                        this.sessionBegun = false;
+                                        this.sessionQBWPath = "";
+                                        this.sessionConnectionId = Guid.Empty;
+                                        this.ticket = "";
+
+                                        if (this.connectionOpen)
+                                        {
+                                            this.raSDK.CloseConnection();
+                                            this.connectionOpen = false;
+                                        }
+                                    }
+                                    catch (Exception)
+                                    {
+                                        // An accounting application that has gone away takes its
+                                        // session and connection with it; they are cleared here so
+                                        // that the next request opens them afresh.
+                                        this.sessionBegun = false;
+                                        this.sessionQBWPath = "";
+                                        this.sessionConnectionId = Guid.Empty;
+                                        this.ticket = "";
                                         this.connectionOpen = false;
                                     }
 
@@ -361,15 +408,29 @@ namespace Pelvetro.WebConnector.Infrastructure
                         // if we run out of events then check if the interval timer has elapsed and the session is still open - then close it for this connection to give any other pending connection a chance to work.
                         if (this.repeatIntervalElapsed && this.sessionBegun && this.raSDK != null)
                         {
-                            this.raSDK.EndSession(this.ticket);
-                            this.sessionBegun = false;
-                            this.sessionQBWPath = "";
-                            this.sessionConnectionId = Guid.Empty;
-                            this.ticket = "";
-
-                            if (this.connectionOpen)
+                            try
                             {
-                                this.raSDK.CloseConnection();
+                                this.raSDK.EndSession(this.ticket);
+                                this.sessionBegun = false;
+                                this.sessionQBWPath = "";
+                                this.sessionConnectionId = Guid.Empty;
+                                this.ticket = "";
+
+                                if (this.connectionOpen)
+                                {
+                                    this.raSDK.CloseConnection();
+                                    this.connectionOpen = false;
+                                }
+                            }
+                            catch (Exception)
+                            {
+                                // An accounting application that has gone away takes its session
+                                // and connection with it; they are cleared here so that the next
+                                // request opens them afresh.
+                                this.sessionBegun = false;
+                                this.sessionQBWPath = "";
+                                this.sessionConnectionId = Guid.Empty;
+                                this.ticket = "";
                                 this.connectionOpen = false;
                             }
 
@@ -400,6 +461,8 @@ namespace Pelvetro.WebConnector.Infrastructure
                         // request.
                         this.intervalTimer.Start();
                     }
+
+                    System.Threading.Monitor.Exit(this.sdkSync);
                 }
             }
         }
@@ -493,18 +556,32 @@ namespace Pelvetro.WebConnector.Infrastructure
                 // close the COM connections in the finally block to be sure it happens
                 if (errorOccurred && this.raSDK != null)
                 {
-                    if (this.sessionBegun)
+                    try
                     {
-                        this.raSDK.EndSession(this.ticket);
+                        if (this.sessionBegun)
+                        {
+                            this.raSDK.EndSession(this.ticket);
+                            this.sessionBegun = false;
+                            this.sessionQBWPath = "";
+                            this.sessionConnectionId = Guid.Empty;
+                            this.ticket = "";
+                        }
+
+                        if (this.connectionOpen)
+                        {
+                            this.raSDK.CloseConnection();
+                            this.connectionOpen = false;
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // An accounting application that has gone away takes its session and
+                        // connection with it; they are cleared here so that the next request opens
+                        // them afresh.
                         this.sessionBegun = false;
                         this.sessionQBWPath = "";
                         this.sessionConnectionId = Guid.Empty;
                         this.ticket = "";
-                    }
-
-                    if (this.connectionOpen)
-                    {
-                        this.raSDK.CloseConnection();
                         this.connectionOpen = false;
                     }
 

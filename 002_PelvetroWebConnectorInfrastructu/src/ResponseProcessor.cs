@@ -127,7 +127,12 @@ namespace Pelvetro.WebConnector.Infrastructure
                 }
                 finally
                 {
-                    this.processTimer.Start();
+                    // StopTimer and Dispose clear allowExecution first, so a post that was still
+                    // awaited does not restart a stopped or disposed timer.
+                    if (this.allowExecution)
+                    {
+                        this.processTimer.Start();
+                    }
                 }
             }
         }

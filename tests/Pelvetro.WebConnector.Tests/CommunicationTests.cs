@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Pelvetro.WebConnector.Infrastructure;
 using Xunit;
 
 namespace Pelvetro.WebConnector.Tests
@@ -102,6 +103,23 @@ namespace Pelvetro.WebConnector.Tests
             using (Connections.Schedule("notxml", prefix, Connections.CompanyFile, 1))
             {
                 Assert.NotNull(await Log.WaitFor("notxml", "unrecognised format provided by host", 120));
+            }
+        }
+    }
+
+    public class RASDKWrapperTests
+    {
+        [Fact]
+        public void DisposingOneWrapperLeavesAnotherWorking()
+        {
+            using (var first = new RASDKWrapper())
+            {
+                new RASDKWrapper().Dispose();
+
+                // the calls that take no SDK enumeration, which the tests cannot name
+                first.SetPreferences();
+                first.EndSession("");
+                first.CloseConnection();
             }
         }
     }
