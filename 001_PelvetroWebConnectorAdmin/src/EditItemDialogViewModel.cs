@@ -368,6 +368,13 @@ namespace Pelvetro.WebConnector.Admin
         {
             try
             {
+                // A failed or cancelled download keeps the list as it is; OnRefreshAppList shows
+                // the failure.
+                if (e.Error != null || e.Cancelled)
+                {
+                    return;
+                }
+
                 // The list is cleared and then reread in place, so views bound to AppList stay
                 // bound to the same collection.
                 AppList.Clear();

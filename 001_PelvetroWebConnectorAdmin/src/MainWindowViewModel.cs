@@ -319,7 +319,10 @@ namespace Pelvetro.WebConnector.Admin
                 {
                     _clearEventLogCommand = new RelayCommand(() =>
                     {
-                        LogItems.Clear();
+                        lock (_logCollectionSync)
+                        {
+                            LogItems.Clear();
+                        }
                     });
                 }
 

@@ -46,7 +46,7 @@ namespace Pelvetro.WebConnector.Infrastructure
                     var data = string.Empty;
                     if (!string.IsNullOrWhiteSpace(this.Source) && !string.IsNullOrWhiteSpace(this.Timestamp) && !string.IsNullOrWhiteSpace(this.Message))
                     {
-                        data = this.Source + delim.ToString() + this.Timestamp + delim.ToString() + this.Level + delim.ToString() + this.Message + delim.ToString();
+                        data = this.Source + delim.ToString() + this.Timestamp + delim.ToString() + this.Level + delim.ToString() + this.Message.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ') + delim.ToString();
 
                         // Append a line, this will add a new line by default
                         stream.WriteLine(data);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using Pelvetro.WebConnector.Admin;
 using Pelvetro.WebConnector.Admin.Model;
 using Pelvetro.WebConnector.Infrastructure;
@@ -70,6 +71,18 @@ namespace Pelvetro.WebConnector.Tests
             vm.Item.Name = "Shop";
             vm.Item.DataFilePath = "";
             Assert.False(vm.SaveChangesCommand.CanExecute(null));
+        }
+
+        [Fact]
+        public void MissingOrRelativeRequestUrlIsReported()
+        {
+            var vm = this.Dialog(Connection(Connections.CompanyFile), Processors.Request, true, true);
+            IDataErrorInfo item = vm.Item;
+            Assert.Null(item["RequestUri"]);
+
+            vm.Item.RequestUri = new Uri("wc/", UriKind.Relative);
+            Assert.Equal("Please provide a Url for requests.", item["RequestUri"]);
+            Assert.Equal("Please provide a Url for requests.", ((IDataErrorInfo)new Connection())["RequestUri"]);
         }
 
         [Fact]

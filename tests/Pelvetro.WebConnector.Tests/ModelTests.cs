@@ -31,18 +31,25 @@ namespace Pelvetro.WebConnector.Tests
         [Fact]
         public void SavedConnectionsAreLoadedAgain()
         {
-            DataFolder.Clean();
+            string folder = DataFolder.Clean();
+            var relative = new EditableConnection("Relative", 15, true, false, "p4", "dave", Secure("z"), "", @"C:\Files\r.qbw");
+            relative.RequestUri = new Uri("wc/", UriKind.Relative);
             var saved = new EditableConnections(new List<EditableConnection>
             {
                 new EditableConnection("Shop", 15, false, false, "p1", "alice", Secure("pa55"), "http://127.0.0.1:8085/wc/", @"C:\Files\shop.qbw"),
                 new EditableConnection("No file", 15, true, false, "p2", "bob", Secure("x"), "http://127.0.0.1:8085/wc/", ""),
                 new EditableConnection("No minutes", 0, true, false, "p3", "carol", Secure("y"), "http://127.0.0.1:8085/wc/", @"C:\Files\c.qbw"),
+                relative,
+                new EditableConnection("No provider", 30, true, false, null, null, null, "http://127.0.0.1:8086/wc/", @"C:\Files\n.qbw"),
             });
             saved.WriteConnectionDataToFile();
 
             var loaded = new EditableConnections();
 
-            var conn = Assert.Single(loaded);
+            Assert.Equal(new[] { "Shop", "No provider" }, loaded.Select(c => c.Name));
+            Assert.Equal("", loaded[1].ProviderId);
+            Assert.Equal("", loaded[1].UserName);
+            var conn = loaded[0];
             Assert.Equal("Shop", conn.Name);
             Assert.Equal(15, conn.ScheduleMinutes);
             Assert.False(conn.IsActive);
@@ -51,6 +58,26 @@ namespace Pelvetro.WebConnector.Tests
             Assert.Equal("pa55", new NetworkCredential(string.Empty, conn.SecurePassword).Password);
             Assert.Equal(@"C:\Files\shop.qbw", conn.DataFilePath);
             Assert.Equal(new Uri("http://127.0.0.1:8085/wc/"), conn.RequestUri);
+
+            // a record whose address does not parse is passed over, and the next one still loads
+            using (var writer = new BinaryWriter(File.Open(Path.Combine(folder, Constants.WCConfigFileName), FileMode.Create)))
+            {
+                writer.Write(2);
+                foreach (string address in new[] { "http://[bad/", "http://127.0.0.1:8087/wc/" })
+                {
+                    writer.Write("Shop");
+                    writer.Write(15);
+                    writer.Write(true);
+                    writer.Write(false);
+                    writer.Write("p1");
+                    writer.Write("alice");
+                    writer.Write(0);
+                    writer.Write(@"C:\Files\shop.qbw");
+                    writer.Write(address);
+                }
+            }
+
+            Assert.Equal(new Uri("http://127.0.0.1:8087/wc/"), Assert.Single(new EditableConnections()).RequestUri);
         }
 
         [Fact]

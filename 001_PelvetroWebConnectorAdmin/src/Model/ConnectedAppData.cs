@@ -36,7 +36,7 @@ namespace Pelvetro.WebConnector.Admin.Model
                 {
                     // File layout: an Int32 count, then for each app an Int32 id and two
                     // length-prefixed strings holding base64 of UTF-8 name and url.
-                    using (var reader = new BinaryReader(File.Open(workingFile, FileMode.Open)))
+                    using (var reader = new BinaryReader(File.Open(workingFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     {
                         int total = 0;
                         total = reader.ReadInt32();
@@ -146,6 +146,7 @@ namespace Pelvetro.WebConnector.Admin.Model
             set
             {
                 _id = value;
+                OnPropertyChanged("Id");
             }
         }
 
@@ -159,6 +160,7 @@ namespace Pelvetro.WebConnector.Admin.Model
             set
             {
                 _name = value;
+                OnPropertyChanged("Name");
             }
         }
 
@@ -172,6 +174,7 @@ namespace Pelvetro.WebConnector.Admin.Model
             set
             {
                 _url = value;
+                OnPropertyChanged("Url");
             }
         }
 

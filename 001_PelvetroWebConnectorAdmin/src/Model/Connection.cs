@@ -224,9 +224,10 @@ namespace Pelvetro.WebConnector.Admin.Model
         /// </summary>
         public object Clone()
         {
-            // MemberwiseClone shares the SecurePassword instance and the PropertyChanged
-            // subscribers with the original.
+            // MemberwiseClone shares the SecurePassword instance with the original; the
+            // PropertyChanged subscribers stay with the original alone.
             var clone = (Connection)MemberwiseClone();
+            clone.PropertyChanged = null;
             // member fields of ref type require deep-copy
             clone.RequestUri = new Uri(this.RequestUri.OriginalString);
             return clone;
@@ -256,10 +257,9 @@ namespace Pelvetro.WebConnector.Admin.Model
                                 return "Please provide a value in minutes for the request schedule.";
                             break;
                         case "RequestUri":
-                            // AbsoluteUri throws on a relative Uri and gives a non-empty string on
-                            // an absolute one, so this message never comes back for an absolute
-                            // Uri.
-                            if (String.IsNullOrEmpty(RequestUri.AbsoluteUri))
+                            // A missing or relative Uri has no address for requests; an absolute one
+                            // always has.
+                            if (RequestUri == null || !RequestUri.IsAbsoluteUri)
                                 return "Please provide a Url for requests.";
                             break;
                         case "DataFilePath":

@@ -37,7 +37,7 @@ namespace Pelvetro.WebConnector.Admin.Model
                 try
                 {
 
-                    using (var reader = new BinaryReader(File.Open(workingFile, FileMode.Open)))
+                    using (var reader = new BinaryReader(File.Open(workingFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     {
                         int total = 0;
                         total = reader.ReadInt32();
@@ -66,11 +66,13 @@ namespace Pelvetro.WebConnector.Admin.Model
                             // clear the byte cache as data now in secure string
                             Array.Clear(encStr, 0, encStr.Length);
                             conn.DataFilePath = reader.ReadString();
-                            // Any failure, including a bad URI, ends the loop; connections read so
-                            // far stay and the rest are silently dropped.
-                            conn.RequestUri = new Uri(reader.ReadString());
-
-                            this.Add(conn);
+                            // A record whose address does not parse is skipped and the records after
+                            // it still load; a truncated file keeps the connections read before its end.
+                            if (Uri.TryCreate(reader.ReadString(), UriKind.Absolute, out Uri requestUri))
+                            {
+                                conn.RequestUri = requestUri;
+                                this.Add(conn);
+                            }
                         }
 
                     }
@@ -98,10 +100,9 @@ namespace Pelvetro.WebConnector.Admin.Model
 
                 foreach (EditableConnection eItem in this.Items)
                 {
-                    // RequestUri must be non-null and absolute; AbsoluteUri throws on a relative
-                    // URI, and that exception is swallowed, leaving a partially written file. Name
-                    // is not checked.
-                    if (eItem.ScheduleMinutes > 0 && (!String.IsNullOrWhiteSpace(eItem.RequestUri.AbsoluteUri)) && (!String.IsNullOrWhiteSpace(eItem.DataFilePath)))
+                    // A missing or relative RequestUri has no address to store, so that item is
+                    // left out like the others without data. Name is not checked.
+                    if (eItem.ScheduleMinutes > 0 && eItem.RequestUri != null && eItem.RequestUri.IsAbsoluteUri && (!String.IsNullOrWhiteSpace(eItem.DataFilePath)))
                     {
                         goodItemsCount++;
                     }
@@ -121,16 +122,16 @@ namespace Pelvetro.WebConnector.Admin.Model
                     foreach (EditableConnection eItem in this.Items)
                     {
                         // only write items with data
-                        if (eItem.ScheduleMinutes > 0 && (!String.IsNullOrWhiteSpace(eItem.RequestUri.AbsoluteUri)) && (!String.IsNullOrWhiteSpace(eItem.DataFilePath)))
+                        if (eItem.ScheduleMinutes > 0 && eItem.RequestUri != null && eItem.RequestUri.IsAbsoluteUri && (!String.IsNullOrWhiteSpace(eItem.DataFilePath)))
                         {
-                            writer.Write(eItem.Name);
+                            writer.Write(eItem.Name ?? "");
                             writer.Write(eItem.ScheduleMinutes);
                             writer.Write(eItem.IsActive);
                             writer.Write(eItem.UsePush);
-                            // BinaryWriter.Write(string) throws on null, so ProviderId, UserName
-                            // and Name must be non-null.
-                            writer.Write(eItem.ProviderId);
-                            writer.Write(eItem.UserName);
+                            // BinaryWriter.Write(string) throws on null, so a missing ProviderId,
+                            // UserName or Name is written as empty.
+                            writer.Write(eItem.ProviderId ?? "");
+                            writer.Write(eItem.UserName ?? "");
                             byte[] protcTxt = eItem.ProtectPass();
 
                             writer.Write(protcTxt.Length);

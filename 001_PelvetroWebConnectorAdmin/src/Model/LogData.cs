@@ -47,8 +47,7 @@ namespace Pelvetro.WebConnector.Admin.Model
                     foreach (string s in dataArray)
                     {
                         char delimiter = '\u001F';
-                        // A message that contains a line break is split across lines on read, and
-                        // the parts usually fail the field check below.
+                        // Line breaks in a message are written as spaces, so each record is one line.
                         string[] values = s.Split(delimiter);
                         var nextItem = new LogItem();
 
@@ -113,7 +112,7 @@ namespace Pelvetro.WebConnector.Admin.Model
                         {
                             // Order must match the reader: Source, Timestamp, Level, Message, then
                             // a trailing separator.
-                            workingItem = li.Source + delimiter.ToString() + li.Timestamp + delimiter.ToString() + li.Level + delimiter.ToString() + li.Message + delimiter.ToString();
+                            workingItem = li.Source + delimiter.ToString() + li.Timestamp + delimiter.ToString() + li.Level + delimiter.ToString() + li.Message.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ') + delimiter.ToString();
                             fs.WriteLine(workingItem);
                         }
                     }
@@ -148,7 +147,7 @@ namespace Pelvetro.WebConnector.Admin.Model
                     // only write item if there's data - so we don't blank file if we get problems
                     if (!string.IsNullOrWhiteSpace(item.Source) && !String.IsNullOrWhiteSpace(item.Timestamp) && !String.IsNullOrWhiteSpace(item.Message))
                     {
-                        workingItem = item.Source + delimiter.ToString() + item.Timestamp + delimiter.ToString() + item.Level + delimiter.ToString() + item.Message + delimiter.ToString();
+                        workingItem = item.Source + delimiter.ToString() + item.Timestamp + delimiter.ToString() + item.Level + delimiter.ToString() + item.Message.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ') + delimiter.ToString();
                         fs.WriteLine(workingItem);
                     }
                 }
