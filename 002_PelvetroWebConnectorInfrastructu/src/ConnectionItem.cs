@@ -141,7 +141,8 @@ namespace Pelvetro.WebConnector.Infrastructure
                     }
                     else
                     {
-                        WCEventLog.LogEvent(this.Name, "Error", "Failed to reset connection timer; timer object is undefined", this.useWindowsLog);
+                        // a connection that was paused when it was scheduled has no timer yet
+                        this.SetConnectionTimer();
                     }
                 }
             }

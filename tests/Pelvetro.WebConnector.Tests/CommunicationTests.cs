@@ -43,6 +43,28 @@ namespace Pelvetro.WebConnector.Tests
         }
     }
 
+    public class CommunicationResumedTests
+    {
+        [Fact]
+        public async Task ConnectionScheduledWhilePausedCommunicatesOnceResumed()
+        {
+            var output = new HostOutput();
+            using (Connections.StartHost(5, new string[0], output, out string prefix))
+            using (var item = new ConnectionItem(false))
+            {
+                // as the Admin schedules a paused connection, then resumes it after an edit
+                item.Name = "resumed";
+                item.ScheduleMinutes = 1;
+                item.RequestURI = prefix;
+                item.DataFilePath = Connections.CompanyFile;
+                item.IsActive = true;
+                item.StopConnectionTimer(false);
+                item.ResetConnectionTimer();
+                Assert.NotNull(await Log.WaitFor("resumed", "host has requested retry in 5 minutes", 120));
+            }
+        }
+    }
+
     public class CommunicationMissingFileTests
     {
         [Fact]
