@@ -62,10 +62,6 @@ namespace Pelvetro.WebConnector.Admin
                 UserMessageResponse = false;
                 AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
-                // Application.Current.MainWindow must already be set; if it is null the exception
-                // reaches the outer catch and nothing below runs, so no connection is scheduled.
-                Application.Current.MainWindow.Closing += new CancelEventHandler(this.MainWindow_Closing);
-
                 this.CloseWindowCommand = new RelayCommand<ICloseable>(this.CloseWindow);
 
                 // create initial root models
@@ -99,6 +95,11 @@ namespace Pelvetro.WebConnector.Admin
                     itm.Item.InternalId = this.ScheduleConnection(itm.Item);
                     itm.RqProcessor = requestProcessor;
                 }
+
+                // Subscribed once the connections and the log are built, so closing always has them
+                // to write. If Application.Current.MainWindow is null the exception reaches the outer
+                // catch, the downloads below do not start and nothing is written back on close.
+                Application.Current.MainWindow.Closing += new CancelEventHandler(this.MainWindow_Closing);
 
                 string localAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
@@ -563,12 +564,18 @@ namespace Pelvetro.WebConnector.Admin
         private void OnDisplayMessage(String message, String caption, MessageType type, string URL = "")
         {
             // Copied to a local so an unsubscribe between the null check and the call cannot cause
-            // a NullReferenceException; with no subscriber the message is dropped.
+            // a NullReferenceException.
             EventHandler<MessageEventArgs> handler = DisplayMessage;
 
             if (handler != null)
             {
                 handler.Invoke(this, new MessageEventArgs(message, caption, type, URL));
+            }
+            else if (Application.Current != null)
+            {
+                // Raised while the constructor runs, before the view subscribes: the dispatcher
+                // raises it once the window is built.
+                Application.Current.Dispatcher.BeginInvoke((Action)(() => DisplayMessage?.Invoke(this, new MessageEventArgs(message, caption, type, URL))));
             }
         }
 

@@ -210,6 +210,7 @@ namespace Pelvetro.WebConnector.Infrastructure
                         TimeSpan timeout = TimeSpan.FromMilliseconds(30000);
                         if (!tokenTask.Wait(timeout))
                         {
+                            this.ReleaseAfterBeginSession(tokenTask);
                             throw new Exception("BeginSession timeout.");
                         }
 
@@ -504,6 +505,7 @@ namespace Pelvetro.WebConnector.Infrastructure
                     TimeSpan timeout = TimeSpan.FromMilliseconds(30000);
                     if (!tokenTask.Wait(timeout))
                     {
+                        this.ReleaseAfterBeginSession(tokenTask);
                         throw new Exception("BeginSession timeout.");
                     }
 
@@ -589,6 +591,38 @@ namespace Pelvetro.WebConnector.Infrastructure
                     this.raSDK = null;
                 }
             }
+        }
+
+        /// <summary>
+        /// Hands the wrapper of a BeginSession that ran past its timeout to that still-running call:
+        /// once it returns, a session it opened is ended, the connection closed and the wrapper
+        /// disposed. The next request opens a new wrapper.
+        /// </summary>
+        private void ReleaseAfterBeginSession(Task<string> tokenTask)
+        {
+            RASDKWrapper lateSDK = this.raSDK;
+            this.raSDK = null;
+            this.connectionOpen = false;
+
+            tokenTask.ContinueWith(t =>
+            {
+                try
+                {
+                    if (t.Status == TaskStatus.RanToCompletion && !string.IsNullOrEmpty(t.Result))
+                    {
+                        lateSDK.EndSession(t.Result);
+                    }
+
+                    lateSDK.CloseConnection();
+                }
+                catch (Exception)
+                {
+                    // An accounting application that has gone away takes its session and
+                    // connection with it.
+                }
+
+                lateSDK.Dispose();
+            });
         }
 
         /// <summary>
