@@ -190,8 +190,7 @@ namespace Pelvetro.WebConnector.Infrastructure
                     if (!string.IsNullOrWhiteSpace(this.RequestURI))
                     {
                         // Host requested new communication
-                        var connEvt = new ConnectionEvent();
-                        connEvt = await HttpClients.WCRequestInit(this.Name, this.RequestURI, this.ProviderId, this.UserName, this.Password, this.hostState, this.useWindowsLog);
+                        var connEvt = await HttpClients.WCRequestInit(this.Name, this.RequestURI, this.ProviderId, this.UserName, this.Password, this.hostState, this.useWindowsLog);
 
                         if (connEvt != null)
                         {
@@ -203,15 +202,15 @@ namespace Pelvetro.WebConnector.Infrastructure
                             connEvt.CredentialB = this.Password;
                             connEvt.ProviderId = this.ProviderId;
                             connEvt.IsRepeat = this.isRepeat;
-                            string reswtsig = "ResetTimer:";
-                            if (!string.IsNullOrWhiteSpace(connEvt.QBXMLRequest) && connEvt.QBXMLRequest.StartsWith(reswtsig) && connEvt.QBXMLRequest.Length > reswtsig.Length)
+                            string resetTimerSignal = "ResetTimer:";
+                            if (!string.IsNullOrWhiteSpace(connEvt.QBXMLRequest) && connEvt.QBXMLRequest.StartsWith(resetTimerSignal) && connEvt.QBXMLRequest.Length > resetTimerSignal.Length)
                             {
-                                if (int.TryParse(connEvt.QBXMLRequest.Substring(reswtsig.Length), out int ewait) && ewait > 0)
+                                if (int.TryParse(connEvt.QBXMLRequest.Substring(resetTimerSignal.Length), out int retryMinutes) && retryMinutes > 0)
                                 {
                                     // add connection to repeat check dictionary for next schedule cycle
-                                    var rc = new ConnectionConfig(ewait, "");
+                                    var rc = new ConnectionConfig(retryMinutes, "");
                                     RepeatConnectionCollection._Dictionary.TryAdd(this.ConnectionId, rc);
-                                    var logmsg = string.Format(Constants.MsgSchedCommsSignalRetry, ewait);
+                                    var logmsg = string.Format(Constants.MsgSchedCommsSignalRetry, retryMinutes);
                                     WCEventLog.LogEvent(this.Name, "Information", logmsg, this.useWindowsLog);
                                 }
                             }

@@ -36,7 +36,6 @@ namespace Pelvetro.WebConnector.Infrastructure
 
         public static async Task<ConnectionEvent> WCRequestInit(string connName, string requestURI, string providerId, string credentialA, SecureString credentialB, string hostState, bool useWindowsLog)
         {
-            var msgIn = new WCRequest();
             var evt = new ConnectionEvent();
             var errmsg = "Host unreachable";
             int statusCode = 0;
@@ -48,8 +47,7 @@ namespace Pelvetro.WebConnector.Infrastructure
                 {
                     if (!string.IsNullOrWhiteSpace(credentialA))
                     {
-                        byte[] bytes = null;
-                        bytes = Encoding.UTF8.GetBytes(credentialA + ":" + new NetworkCredential(string.Empty, credentialB).Password);
+                        byte[] bytes = Encoding.UTF8.GetBytes(credentialA + ":" + new NetworkCredential(string.Empty, credentialB).Password);
                         requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(bytes));
                         Array.Clear(bytes, 0, bytes.Length);
                     }
@@ -59,7 +57,7 @@ namespace Pelvetro.WebConnector.Infrastructure
                     response.EnsureSuccessStatusCode();
 
                     // check response content; emtpy qbxmlrqst and try again integer indicates host wants to specify next comms time, tryagain integer greater than zero indicates to repeat in x minutes
-                    msgIn = JsonConvert.DeserializeObject<WCRequest>(await response.Content.ReadAsStringAsync());
+                    var msgIn = JsonConvert.DeserializeObject<WCRequest>(await response.Content.ReadAsStringAsync());
                     if (string.IsNullOrWhiteSpace(msgIn.qbXMLRequest) && msgIn.tryAgainIn > 0)
                     {
                         evt.QBXMLRequest = "ResetTimer:" + msgIn.tryAgainIn.ToString();
@@ -97,7 +95,6 @@ namespace Pelvetro.WebConnector.Infrastructure
         public static async Task<ResponseResult> WCResponsePost(ConnectionEvent evt, bool useWindowsLog)
         {
             var ret = new ResponseResult();
-            var resp = new HostResponse();
             var errmsg = "Host unreachable";
 
             try
@@ -138,8 +135,7 @@ namespace Pelvetro.WebConnector.Infrastructure
                     requestMessage.Content = postContent;
                     if (!string.IsNullOrWhiteSpace(evt.CredentialA))
                     {
-                        byte[] bytes = null;
-                        bytes = Encoding.UTF8.GetBytes(evt.CredentialA + ":" + new NetworkCredential(string.Empty, evt.CredentialB).Password);
+                        byte[] bytes = Encoding.UTF8.GetBytes(evt.CredentialA + ":" + new NetworkCredential(string.Empty, evt.CredentialB).Password);
                         requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(bytes));
                         Array.Clear(bytes, 0, bytes.Length);
                     }
@@ -150,7 +146,7 @@ namespace Pelvetro.WebConnector.Infrastructure
                     response.EnsureSuccessStatusCode();
 
                     // check response content; repeatCommunication true key indicates to repeat communication
-                    resp = JsonConvert.DeserializeObject<HostResponse>(await response.Content.ReadAsStringAsync());
+                    var resp = JsonConvert.DeserializeObject<HostResponse>(await response.Content.ReadAsStringAsync());
                     if (resp != null)
                     {
                         ret.RepeatComms = resp.repeatCommunication;

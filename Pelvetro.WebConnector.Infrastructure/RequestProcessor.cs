@@ -154,7 +154,7 @@ namespace Pelvetro.WebConnector.Infrastructure
         /// </summary>
         public int RunTestRequest(string filePath, Guid connId)
         {
-            int returnVal = 0;
+            int returnVal = (int)RequestConnectionStatus.NotConnected;
             string responseMessage = string.Empty;
             string queryRequest = "<?xml version=\"1.0\"?><?qbxml version=\"6.1\"?><QBXML><QBXMLMsgsRq onError=\"continueOnError\"><CompanyQueryRq/></QBXMLMsgsRq></QBXML>";
 
@@ -243,7 +243,7 @@ namespace Pelvetro.WebConnector.Infrastructure
                         // success.
                         if (GetStatusCodeFromQBXML(responseMessage, "CompanyQuery") == 0)
                         {
-                            returnVal = 1;                    
+                            returnVal = (int)RequestConnectionStatus.Connected;
                         }
                     }
                 }
@@ -312,7 +312,7 @@ namespace Pelvetro.WebConnector.Infrastructure
             else
             {
                 // processing is not currently allowed
-                return 2;
+                return (int)RequestConnectionStatus.Unavailable;
             }
         }
 
@@ -337,10 +337,7 @@ namespace Pelvetro.WebConnector.Infrastructure
                     // only run SDK process operations if there is an event request queued
                     if (!RequestQueue._Queue.IsEmpty)
                     {
-                        // The new instance is discarded: TryDequeueRequest overwrites it, and on
-                        // false the branch is skipped.
-                        ConnectionEvent connectionEvent = new ConnectionEvent();
-                        if (RequestQueue.TryDequeueRequest(out connectionEvent))
+                        if (RequestQueue.TryDequeueRequest(out ConnectionEvent connectionEvent))
                         {
                             // stop the repeat communication interval timer
                             this.intervalTimer.Stop();

@@ -66,10 +66,9 @@ namespace Pelvetro.WebConnector.Infrastructure
 
                     if (!ResponseQueue._Queue.IsEmpty)
                     {
-                        ConnectionEvent connEvt = new ConnectionEvent();
                         // If another consumer empties the queue between the IsEmpty check and
                         // here, connEvt becomes null and the exception is logged by the catch.
-                        ResponseQueue.TryDequeueRequest(out connEvt);
+                        ResponseQueue.TryDequeueRequest(out ConnectionEvent connEvt);
 
                         if (!String.IsNullOrWhiteSpace(connEvt.ConnectionName))
                         {
@@ -88,7 +87,7 @@ namespace Pelvetro.WebConnector.Infrastructure
                                     RepeatConnectionCollection._Dictionary.TryAdd(connEvt.ConnectionId, cConfig);
 
                                     // log the response sent acknowledgement
-                                    WCEventLog.LogEvent(seSource, "Information", "Response posted to host; repeat communication requested", this.useWindowsLog);
+                                    WCEventLog.LogEvent(seSource, "Information", Constants.MsgSchedResponsePostedRepeat, this.useWindowsLog);
                                 }
                                 else
                                 {
@@ -101,18 +100,18 @@ namespace Pelvetro.WebConnector.Infrastructure
                                         // 2 are retried, and the third failure drops the response.
                                         if (connEvt.FailCount > 2)
                                         {
-                                            WCEventLog.LogEvent(seSource, "Error", "Failed to post response to host " + connEvt.FailCount + " times; attempt cancelled", this.useWindowsLog);
+                                            WCEventLog.LogEvent(seSource, "Error", string.Format(Constants.MsgSchedResponsePostedFailFinal, connEvt.FailCount), this.useWindowsLog);
                                             // The finally block still restarts the timer.
                                             return;
                                         }
 
                                         ResponseQueue.EnqueueRequest(connEvt);
-                                        WCEventLog.LogEvent(seSource, "Error", "Failed to post response to host; retry initiated", this.useWindowsLog);
+                                        WCEventLog.LogEvent(seSource, "Error", Constants.MsgSchedResponsePostedFailRetry, this.useWindowsLog);
                                     }
                                     else
                                     {
                                         // log the response sent acknowledgement
-                                        WCEventLog.LogEvent(seSource, "Information", "Response posted to host. Next communication as scheduled", this.useWindowsLog);
+                                        WCEventLog.LogEvent(seSource, "Information", Constants.MsgSchedResponsePosted, this.useWindowsLog);
                                     }
                                 }
                             }
