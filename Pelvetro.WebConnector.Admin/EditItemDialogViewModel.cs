@@ -242,9 +242,7 @@ namespace Pelvetro.WebConnector.Admin
             // has not tested a connection
             if (IsEditComplete && IsAddNew && IsFirst && !_connectionTestedOK)
             {
-                OnDisplayMessage("You have not verified the connection to your Pelvetro Accounts company file. This is strongly recommended as Pelvetro Accounts will require your " +
-                    "manual authorisation on the first connection attempt. To verify and/or authorise the connection, edit the item and click the 'Verify connection to QBW file' button.",
-                    "Important", MessageType.Information);
+                OnDisplayMessage(Constants.MsgVerifyNewConnWarn, "Important", MessageType.Information);
             }
 
             // Copying the delegate to a local first means a handler removed on another thread
@@ -308,9 +306,9 @@ namespace Pelvetro.WebConnector.Admin
                     var appListSource = new Uri("https://resources-prod.example/wc_applist.dat");
 
                     // local app list destination
-                    var fileDestination = Path.Combine(localData, "Pelvetro", "wc_applist.dat");
+                    var fileDestination = Path.Combine(localData, Constants.WCFolderName, Constants.WCAppListFileName);
 
-                    if (!string.IsNullOrWhiteSpace(envString) && envString.Equals("Development", StringComparison.InvariantCultureIgnoreCase))
+                    if (!string.IsNullOrWhiteSpace(envString) && envString.Equals(Constants.WCDevEnvSignifier, StringComparison.InvariantCultureIgnoreCase))
                     {
                         appListSource = new Uri("https://resources-dev.example/wc_applist.dat");
                     }

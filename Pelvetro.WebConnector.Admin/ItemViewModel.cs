@@ -51,31 +51,31 @@ namespace Pelvetro.WebConnector.Admin
 							// This clone is a snapshot of the state before editing, kept to detect
 							// changes after the dialog closes. The dialog gets its own clone, so
 							// cancelling leaves Item untouched.
-							var cItem = this.Item.Clone() as EditableConnection;
-							var di = new EditItemDialogDirector (this.Item.Clone() as EditableConnection, this.RqProcessor, false, false);
-							if (di.ShowDialog() == true)
+							var clonedOriginal = this.Item.Clone() as EditableConnection;
+							var dlg = new EditItemDialogDirector (this.Item.Clone() as EditableConnection, this.RqProcessor, false, false);
+							if (dlg.ShowDialog() == true)
 							{
-								this.Item = di.Result.Item;
+								this.Item = dlg.Result.Item;
 								// Only a connection whose ConnectionId matches this item's
 								// InternalId is updated; with no match the edited values stay in
 								// the view model only.
-								var xConn = ConnectionList.Items.Find(x => x.ConnectionId == this.Item.InternalId);
-								if(xConn != null)
+								var connItm = ConnectionList.Items.Find(x => x.ConnectionId == this.Item.InternalId);
+								if(connItm != null)
 								{
 									bool reStartTimer = false;
 									// A pause is logged only when IsActive changes from true to
 									// false.
-									if(cItem.IsActive != Item.IsActive && !Item.IsActive)
+									if(clonedOriginal.IsActive != Item.IsActive && !Item.IsActive)
 									{
-										WCEventLog.LogEvent(xConn.Name, "Information", "Connection timer paused", false);
+										WCEventLog.LogEvent(connItm.Name, "Information", Constants.MsgConnectionTimerPause, false);
 									}
 									// The timer restarts when the schedule changes or when active
 									// state flips either way.
-									if(cItem.ScheduleMinutes != Item.ScheduleMinutes || cItem.IsActive != Item.IsActive)
+									if(clonedOriginal.ScheduleMinutes != Item.ScheduleMinutes || clonedOriginal.IsActive != Item.IsActive)
 									{
 										reStartTimer = true;
 									}
-									UpdateConnection(xConn, Item, reStartTimer);
+									UpdateConnection(connItm, Item, reStartTimer);
 								}								
 							}
 

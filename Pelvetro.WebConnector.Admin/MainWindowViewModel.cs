@@ -120,10 +120,10 @@ namespace Pelvetro.WebConnector.Admin
                     // Each file gets its own WebClient because one WebClient cannot run two
                     // asynchronous operations at once.
                     this.wcVer = new WebClient();
-                    Uri verURI = new Uri("https://resources-prod.vendor.example/ver.dat");
-                    string verFile = Path.Combine(localAppDataFolder, Constants.WCFolderName, "ver.dat");
+                    Uri verURI = new Uri(Constants.WCVerDownloadURLProd);
+                    string verFile = Path.Combine(localAppDataFolder, Constants.WCFolderName, Constants.WCVerFileName);
 
-                    if (!String.IsNullOrWhiteSpace(environmentVar) && environmentVar.Equals("Development", StringComparison.InvariantCultureIgnoreCase))
+                    if (!String.IsNullOrWhiteSpace(environmentVar) && environmentVar.Equals(Constants.WCDevEnvSignifier, StringComparison.InvariantCultureIgnoreCase))
                     {
                         verURI = new Uri("https://resources-test.vendor.example/ver.dat");     // TEST
                     }
@@ -141,10 +141,10 @@ namespace Pelvetro.WebConnector.Admin
                 {
                     this.wcAppList = new WebClient();
 
-                    Uri appListURI = new Uri("https://resources-prod.vendor.example/wc_applist.dat");
-                    string appListFile = Path.Combine(localAppDataFolder, Constants.WCFolderName, "wc_applist.dat");
+                    Uri appListURI = new Uri(Constants.WCAppListDownloadURLProd);
+                    string appListFile = Path.Combine(localAppDataFolder, Constants.WCFolderName, Constants.WCAppListFileName);
 
-                    if (!String.IsNullOrWhiteSpace(environmentVar) && environmentVar.Equals("Development", StringComparison.InvariantCultureIgnoreCase))
+                    if (!String.IsNullOrWhiteSpace(environmentVar) && environmentVar.Equals(Constants.WCDevEnvSignifier, StringComparison.InvariantCultureIgnoreCase))
                     {
                         appListURI = new Uri("https://resources-test.vendor.example/wc_applist.dat");     // TEST
                     }
@@ -282,7 +282,7 @@ namespace Pelvetro.WebConnector.Admin
 
                                     if (clonedOriginal.IsActive != this.SelectedItem.Item.IsActive && !this.SelectedItem.Item.IsActive)
                                     {
-                                        WCEventLog.LogEvent(connItm.Name, "Information", "Connection timer paused");
+                                        WCEventLog.LogEvent(connItm.Name, "Information", Constants.MsgConnectionTimerPause);
                                     }
 
                                     // Edits to name, credentials, path or URI alone update the
@@ -438,7 +438,7 @@ namespace Pelvetro.WebConnector.Admin
             // Relies on the DisplayMessage handler showing the question synchronously and setting
             // UserMessageResponse before returning; with no handler, the flag's previous value
             // decides.
-            this.OnDisplayMessage("You have elected to delete this connection. This will permanently remove the integration with the connected app. Do you wish to continue?", "Confirmation required", MessageType.Question);
+            this.OnDisplayMessage(Constants.MsgConfirmDeleteConn, "Confirmation required", MessageType.Question);
 
             if (SelectedItem != null && SelectedItem.Item != null && UserMessageResponse == true)
             {
@@ -468,7 +468,7 @@ namespace Pelvetro.WebConnector.Admin
         private void OpenApplicationHelp()
         {
             // the location of the document to be opened
-            string url = "https://redirect.vendor.example/webconnector-help";
+            string url = Constants.WCHelpLinkURL;
 
             // open help url
             try
@@ -496,7 +496,7 @@ namespace Pelvetro.WebConnector.Admin
             {
                 this._logItems.Insert(0, logDataViewItem);
 
-                if (this._logItems.Count > 300)
+                if (this._logItems.Count > Constants.MaxLogEntries)
                 {
                     this._logItems.Remove(this._logItems.Last());
                 }
@@ -508,7 +508,7 @@ namespace Pelvetro.WebConnector.Admin
             try
             {
                 string localAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string localWCFile = Path.Combine(localAppDataFolder, Constants.WCFolderName, "ver.dat");
+                string localWCFile = Path.Combine(localAppDataFolder, Constants.WCFolderName, Constants.WCVerFileName);
 
                 if (File.Exists(localWCFile))
                 {
@@ -521,7 +521,7 @@ namespace Pelvetro.WebConnector.Admin
                         this.OnDisplayMessage("A newer version of this application is available. Do you want to download the latest version?",
                             "Update available", 
                             MessageType.Navigate, 
-                            @"https://redirect.vendor.example/accounts/webconnector-new-version");
+                            Constants.WCDownloadUpdateURL);
                     }    
                 }
             }
@@ -543,7 +543,7 @@ namespace Pelvetro.WebConnector.Admin
             try
             {
                 string localAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string localAppListFile = Path.Combine(localAppDataFolder, Constants.WCFolderName, "wc_applist.dat");
+                string localAppListFile = Path.Combine(localAppDataFolder, Constants.WCFolderName, Constants.WCAppListFileName);
 
                 if (File.Exists(localAppListFile))
                 {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.ComponentModel;
+using Pelvetro.WebConnector.Infrastructure;
 
 namespace Pelvetro.WebConnector.Admin.Model
 {
@@ -28,7 +29,7 @@ namespace Pelvetro.WebConnector.Admin.Model
         public void ReadDataFromFile()
         {
             var localData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string workingFile = Path.Combine(localData, "Pelvetro", "wc_applist.dat");
+            string workingFile = Path.Combine(localData, Constants.WCFolderName, Constants.WCAppListFileName);
 
             if (File.Exists(workingFile))
             {
@@ -38,8 +39,7 @@ namespace Pelvetro.WebConnector.Admin.Model
                     // length-prefixed strings holding base64 of UTF-8 name and url.
                     using (var reader = new BinaryReader(File.Open(workingFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     {
-                        int total = 0;
-                        total = reader.ReadInt32();
+                        int total = reader.ReadInt32();
 
                         for (int i = 0; i < total; i++)
                         {
@@ -180,7 +180,7 @@ namespace Pelvetro.WebConnector.Admin.Model
 
         public object Clone()
         {
-            return (ConnectedApp)this.MemberwiseClone();
+            return this.MemberwiseClone();
         }
 
     }

@@ -164,10 +164,10 @@ namespace Pelvetro.WebConnector.Admin.Model
             {
                 // Lifts the SecureString into a plain managed string, since ProtectedData works on
                 // byte arrays; a null password gives an empty string.
-                var encr = new NetworkCredential(string.Empty, SecurePassword).Password;
+                var plainPass = new NetworkCredential(string.Empty, SecurePassword).Password;
                 // LocalMachine scope lets any account on this machine decrypt the bytes, and none
                 // on another machine; the same entropy must be passed to Unprotect.
-                return ProtectedData.Protect(Encoding.UTF8.GetBytes(encr), Constants.AdditionalEntropy, DataProtectionScope.LocalMachine);
+                return ProtectedData.Protect(Encoding.UTF8.GetBytes(plainPass), Constants.AdditionalEntropy, DataProtectionScope.LocalMachine);
             }
             catch (CryptographicException)
             {

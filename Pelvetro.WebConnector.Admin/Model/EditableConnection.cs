@@ -32,13 +32,10 @@ namespace Pelvetro.WebConnector.Admin.Model
         #region IEditableObject
 
         /// <summary>
-        /// Takes a full clone as the snapshot; the object built on the line before is replaced at
-        /// once.
+        /// Takes a full clone as the snapshot.
         /// </summary>
         public void BeginEdit()
         {
-            if (copy == null)
-                copy = new EditableConnection();
             copy = (EditableConnection)Clone();
         }
 

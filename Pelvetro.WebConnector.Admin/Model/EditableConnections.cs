@@ -4,6 +4,7 @@ using System.IO;
 using System.Security;
 using System.Collections.ObjectModel;
 using System.Linq;
+using Pelvetro.WebConnector.Infrastructure;
 
 namespace Pelvetro.WebConnector.Admin.Model
 {
@@ -30,7 +31,7 @@ namespace Pelvetro.WebConnector.Admin.Model
         public void ReadConnectionDataFromFile()
         {
             var localData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string workingFile = Path.Combine(localData, "Pelvetro", "rwc_config.dat");
+            string workingFile = Path.Combine(localData, Constants.WCFolderName, Constants.WCConfigFileName);
 
             if (File.Exists(workingFile))
             {
@@ -39,8 +40,7 @@ namespace Pelvetro.WebConnector.Admin.Model
 
                     using (var reader = new BinaryReader(File.Open(workingFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     {
-                        int total = 0;
-                        total = reader.ReadInt32();
+                        int total = reader.ReadInt32();
 
                         for (int i = 0; i < total; i++)
                         {
@@ -54,17 +54,17 @@ namespace Pelvetro.WebConnector.Admin.Model
                             // The protected password is stored as an Int32 length followed by the
                             // raw bytes.
                             int byteLen = reader.ReadInt32();
-                            byte[] encStr = new byte[byteLen];
+                            byte[] encryptedPass = new byte[byteLen];
 
                             for (int j = 0; j < byteLen; j++)
                             {
-                                encStr[j] = reader.ReadByte();
+                                encryptedPass[j] = reader.ReadByte();
                             }
 
-                            conn.UnprotectPass(encStr);
+                            conn.UnprotectPass(encryptedPass);
 
                             // clear the byte cache as data now in secure string
-                            Array.Clear(encStr, 0, encStr.Length);
+                            Array.Clear(encryptedPass, 0, encryptedPass.Length);
                             conn.DataFilePath = reader.ReadString();
                             // A record whose address does not parse is skipped and the records after
                             // it still load; a truncated file keeps the connections read before its end.
@@ -91,7 +91,7 @@ namespace Pelvetro.WebConnector.Admin.Model
         public void WriteConnectionDataToFile()
         {
             string localData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string workingFile = Path.Combine(localData, "Pelvetro", "rwc_config.dat");
+            string workingFile = Path.Combine(localData, Constants.WCFolderName, Constants.WCConfigFileName);
 
             try
             {
@@ -108,9 +108,9 @@ namespace Pelvetro.WebConnector.Admin.Model
                     }
                 }
 
-                if (!Directory.Exists(Path.Combine(localData, "Pelvetro")))
+                if (!Directory.Exists(Path.Combine(localData, Constants.WCFolderName)))
                 {
-                    Directory.CreateDirectory(Path.Combine(localData, "Pelvetro"));
+                    Directory.CreateDirectory(Path.Combine(localData, Constants.WCFolderName));
                 }
 
                 // FileMode.Create truncates at once, so an exception partway leaves the header
@@ -132,13 +132,13 @@ namespace Pelvetro.WebConnector.Admin.Model
                             // UserName or Name is written as empty.
                             writer.Write(eItem.ProviderId ?? "");
                             writer.Write(eItem.UserName ?? "");
-                            byte[] protcTxt = eItem.ProtectPass();
+                            byte[] protectedPass = eItem.ProtectPass();
 
-                            writer.Write(protcTxt.Length);
+                            writer.Write(protectedPass.Length);
 
-                            for (int i = 0; i < protcTxt.Length; i++)
+                            for (int i = 0; i < protectedPass.Length; i++)
                             {
-                                writer.Write(protcTxt[i]);
+                                writer.Write(protectedPass[i]);
                             }
 
                             writer.Write(eItem.DataFilePath);

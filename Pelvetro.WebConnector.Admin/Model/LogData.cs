@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
+using Pelvetro.WebConnector.Infrastructure;
 
 namespace Pelvetro.WebConnector.Admin.Model
 {
@@ -35,7 +36,7 @@ namespace Pelvetro.WebConnector.Admin.Model
         public void ReadDataFromLogFile()
         {
             var localData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string workingFile = System.IO.Path.Combine(localData, "Pelvetro", "rwc_log.dat");
+            string workingFile = System.IO.Path.Combine(localData, Constants.WCFolderName, Constants.WCLogFileName);
 
             if (File.Exists(workingFile))
             {
@@ -46,7 +47,7 @@ namespace Pelvetro.WebConnector.Admin.Model
 
                     foreach (string s in dataArray)
                     {
-                        char delimiter = '\u001F';
+                        char delimiter = Constants.Delimiter;
                         // Line breaks in a message are written as spaces, so each record is one line.
                         string[] values = s.Split(delimiter);
                         var nextItem = new LogItem();
@@ -88,16 +89,16 @@ namespace Pelvetro.WebConnector.Admin.Model
         // purge, add, or edit functions
         public void WriteAllLogDataToFile()
         {
-            char delimiter = '\u001F';
+            char delimiter = Constants.Delimiter;
 
             string localData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string workingFile = System.IO.Path.Combine(localData, "Pelvetro", "rwc_log.dat");
+            string workingFile = System.IO.Path.Combine(localData, Constants.WCFolderName, Constants.WCLogFileName);
 
             try
             {
-                if (!Directory.Exists(System.IO.Path.Combine(localData, "Pelvetro")))
+                if (!Directory.Exists(System.IO.Path.Combine(localData, Constants.WCFolderName)))
                 {
-                    Directory.CreateDirectory(System.IO.Path.Combine(localData, "Pelvetro"));
+                    Directory.CreateDirectory(System.IO.Path.Combine(localData, Constants.WCFolderName));
                 }
 
                 // Will overwrite if the destination file already exists.
@@ -127,16 +128,16 @@ namespace Pelvetro.WebConnector.Admin.Model
         // Note LogData collection is still handled separately - this is just to keep the log data file uptodate as the app is running
         public void WriteLogEventToFile(LogItem item)
         {
-            char delimiter = '\u001F';
+            char delimiter = Constants.Delimiter;
 
             string localData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string workingFile = System.IO.Path.Combine(localData, "Pelvetro", "rwc_log.dat");
+            string workingFile = System.IO.Path.Combine(localData, Constants.WCFolderName, Constants.WCLogFileName);
 
             try
             {
-                if (!Directory.Exists(System.IO.Path.Combine(localData, "Pelvetro")))
+                if (!Directory.Exists(System.IO.Path.Combine(localData, Constants.WCFolderName)))
                 {
-                    Directory.CreateDirectory(System.IO.Path.Combine(localData, "Pelvetro"));
+                    Directory.CreateDirectory(System.IO.Path.Combine(localData, Constants.WCFolderName));
                 }
 
                 // Will append if the destination file already exists.
@@ -315,7 +316,7 @@ namespace Pelvetro.WebConnector.Admin.Model
         /// </summary>
         public object Clone()
         {
-            return (LogItem)this.MemberwiseClone();
+            return this.MemberwiseClone();
         }
 
     }
